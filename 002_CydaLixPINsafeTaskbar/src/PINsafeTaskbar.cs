@@ -619,7 +619,7 @@ namespace CydaLix.PINsafeTaskbar
 				settings.Load();
 			}
 			if (!settings.Configured) {
-				SettingsForm form = new SettingsForm();
+				SettingsForm form = new SettingsForm(settings);
 				// Gives up silently if the user cancels or leaves the configuration incomplete.
 				if (form.ShowDialog() != DialogResult.OK || !form.Configured) {
 					return;
@@ -681,7 +681,7 @@ namespace CydaLix.PINsafeTaskbar
 		/// </summary>
 		private void GetImageItemClick(object sender, EventArgs e)
 		{
-			GetImageItem(sender, ImageType.IMAGE);
+			GetImageItem(sender, ImageType.TURing);
 		}
 		
 		/// <summary>
@@ -994,7 +994,7 @@ namespace CydaLix.PINsafeTaskbar
 		/// </summary>
 		private void MnuGetIndexClick(object sender, EventArgs e)
 		{
-			GetImageItem(sender, ImageType.INDEX);
+			GetImageItem(sender, ImageType.Index);
 		}
 		
 		/// <summary>
@@ -1002,7 +1002,7 @@ namespace CydaLix.PINsafeTaskbar
 		/// </summary>
 		private void MnuGetMessageClick(object sender, EventArgs e)
 		{
-			GetImageItem(sender, ImageType.MESSAGE);
+			GetImageItem(sender, ImageType.StringRequest);
 		}
 
 		/// <summary>

@@ -671,11 +671,11 @@ namespace CydaLix.PINsafeTaskbar
 		private void BtnRefreshClick(object sender, EventArgs e)
 		{
 			RefreshImage();
-			if(settings.ProgramRunType == RunType.RunAlways)
+			if(settings.ProgramRunType == RunType.IMMEDIATE)
 			{
 				RunExternalProgram();
 			}
-			else if(settings.ProgramRunType == RunType.RunIfNotAlreadyRunning)
+			else if(settings.ProgramRunType == RunType.CRITERIA)
 			{
 				string fullProgramName = settings.ProgramToRun;
 				// Only the bare file name without an extension is matched against running
@@ -738,12 +738,12 @@ namespace CydaLix.PINsafeTaskbar
 
 		private void ImgIndexClick(object sender, EventArgs e)
 		{
-			ImageType = CydaLix.PINsafeImage.ImageType.StringIndex;
+			ImageType = CydaLix.PINsafeImage.ImageType.Index;
 		}
 
 		private void ImgStringClick(object sender, EventArgs e)
 		{
-			ImageType = CydaLix.PINsafeImage.ImageType.EncryptedString;		
+			ImageType = CydaLix.PINsafeImage.ImageType.StringRequest;		
 		}
 
         private void AuthenticateToPositiveID()

@@ -144,7 +144,7 @@ namespace CydaLix.PINsafeImage
         {
             get
             {
-                return username != null ? username : Settings.Username;
+                return !String.IsNullOrEmpty(username) ? username : Settings.Username;
             }
             set
             {

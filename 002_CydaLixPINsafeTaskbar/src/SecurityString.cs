@@ -58,6 +58,7 @@ namespace CydaLix.PINsafeTaskbar
 			InitializeComponent();
 			this.settings = settings;
 			pinsafeImage.Settings = settings;
+			CloseDelay = settings.CloseDelay;
 		}
 
 		#endregion
@@ -435,6 +436,7 @@ namespace CydaLix.PINsafeTaskbar
 			this.Controls.Add(this.pnlUser);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.KeyPreview = true;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "SecurityString";
@@ -458,10 +460,15 @@ namespace CydaLix.PINsafeTaskbar
 		public bool RefreshImage()
 		{
 			// The timer is stopped while the device check runs, since that check can block behind
-			// a message box. Restarting it afterwards gives a full close delay from this refresh.
+			// a message box. Restarting it afterwards gives a full close delay from this refresh,
+			// unless automatic closing is turned off.
+			bool closing = closeTimer.Enabled;
 			closeTimer.Stop();
 			AuthenticateToPositiveID();
-			closeTimer.Start();
+			if(closing)
+			{
+				closeTimer.Start();
+			}
 
 			try
 			{

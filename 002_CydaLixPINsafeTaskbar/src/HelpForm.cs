@@ -38,12 +38,14 @@ namespace CydaLix.PINsafeTaskbar
 			// 
 			// txtOptions
 			// 
+			this.txtOptions.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 8.25F);
 			this.txtOptions.Location = new System.Drawing.Point(8, 8);
 			this.txtOptions.Multiline = true;
 			this.txtOptions.Name = "txtOptions";
 			this.txtOptions.ReadOnly = true;
-			this.txtOptions.Size = new System.Drawing.Size(464, 250);
+			this.txtOptions.Size = new System.Drawing.Size(600, 250);
 			this.txtOptions.TabIndex = 0;
+			this.txtOptions.TabStop = false;
 			this.txtOptions.Text = "PINsafeTaskbar [option]\r\n\r\n" +
 				"(none)           Start the taskbar.\r\n" +
 				"-c               Clear the settings stored in the registry.\r\n" +
@@ -61,7 +63,7 @@ namespace CydaLix.PINsafeTaskbar
 			// btnOK
 			// 
 			this.btnOK.DialogResult = System.Windows.Forms.DialogResult.OK;
-			this.btnOK.Location = new System.Drawing.Point(397, 266);
+			this.btnOK.Location = new System.Drawing.Point(533, 266);
 			this.btnOK.Name = "btnOK";
 			this.btnOK.Size = new System.Drawing.Size(75, 24);
 			this.btnOK.TabIndex = 1;
@@ -71,7 +73,7 @@ namespace CydaLix.PINsafeTaskbar
 			// HelpForm
 			// 
 			this.AcceptButton = this.btnOK;
-			this.ClientSize = new System.Drawing.Size(480, 298);
+			this.ClientSize = new System.Drawing.Size(616, 298);
 			this.Controls.Add(this.txtOptions);
 			this.Controls.Add(this.btnOK);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;

@@ -45,6 +45,7 @@ namespace CydaLix.PINsafeTaskbar
 		private void ShowSettings()
 		{
 			pgSettings.SelectedObject = settings;
+			pgSettings.Refresh();
 			pgServer.SelectedObject = null;
 			lstServers.Items.Clear();
 			lstServers.Items.AddRange(settings.Servers.ToArray());

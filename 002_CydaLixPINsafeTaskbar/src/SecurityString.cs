@@ -316,7 +316,6 @@ namespace CydaLix.PINsafeTaskbar
 			this.txtUsername.Name = "txtUsername";
 			this.txtUsername.Size = new System.Drawing.Size(183, 20);
 			this.txtUsername.TabIndex = 2;
-			this.txtUsername.KeyDown += new System.Windows.Forms.KeyEventHandler(this.TxtUsernameKeyDown);
 			this.txtUsername.Validated += new System.EventHandler(this.TxtUsernameValidated);
 			// 
 			// pnlUser
@@ -629,20 +628,6 @@ namespace CydaLix.PINsafeTaskbar
 			if(!(txtUsername.Text.Equals("")) && !(txtUsername.Text.Equals(Username)))
 			{
 				RefreshImage();
-			}
-		}
-
-		private void TxtUsernameKeyDown(object sender, KeyEventArgs e)
-		{
-			switch (e.KeyCode) 
-			{
-				case Keys.Enter:
-				case Keys.F5:
-					RefreshImage();
-					break;
-				case Keys.F1:
-					ShowHelp();
-					break;
 			}
 		}
 

@@ -290,7 +290,7 @@ namespace CydaLix.PINsafeTools
         public void Save()
         {
             StringWriter writer = new StringWriter();
-            new XmlSerializer(typeof(Settings)).Serialize(writer, this);
+            Write(writer);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(REGISTRY_KEY))
             {
                 key.SetValue(REGISTRY_VALUE, writer.ToString());
@@ -324,8 +324,13 @@ namespace CydaLix.PINsafeTools
         {
             using (StreamWriter writer = new StreamWriter(filename))
             {
-                new XmlSerializer(typeof(Settings)).Serialize(writer, this);
+                Write(writer);
             }
+        }
+
+        private void Write(TextWriter writer)
+        {
+            new XmlSerializer(typeof(Settings)).Serialize(writer, this);
         }
 
         private static Settings Read(TextReader reader)

@@ -121,8 +121,9 @@ namespace PINsafeServer
                 }
                 issuedKeys.Remove(user);
                 string device = (++lastDevice).ToString();
-                devices[user + "/" + device] = NewKey(32);
-                Send(response, device + " " + devices[user + "/" + device]);
+                key = NewKey(32);
+                devices[user + "/" + device] = key;
+                Send(response, device + " " + key);
             }
             else if (action == "authenticate")
             {

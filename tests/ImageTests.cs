@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using CydaLix.PINsafeImage;
@@ -51,6 +53,28 @@ namespace Security.Tests
             }
             Assert.Contains(StandIn.Port + " GET /pinsafe/index user=alice", standIn.Log);
             Assert.Contains(StandIn.Port + " Security string for alice: ", standIn.Log);
+            new PINsafeImage(new Settings());
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
+        }
+
+        [Fact]
+        public void AnswerThatIsNoImageRaisesImageError()
+        {
+            HttpListener page = new HttpListener();
+            page.Prefixes.Add("http://127.0.0.1:18083/");
+            page.Start();
+            page.BeginGetContext(r =>
+            {
+                HttpListenerResponse response = page.EndGetContext(r).Response;
+                byte[] body = Encoding.UTF8.GetBytes("<html>Sign in</html>");
+                response.OutputStream.Write(body, 0, body.Length);
+                response.Close();
+            }, null);
+            PictureBox box;
+            Exception error = Show(StandIn.For(18083), ImageType.TURing, null, out box);
+            page.Close();
+            Assert.IsType<ArgumentException>(error);
+            Assert.Null(box.Image);
         }
 
         [Fact]

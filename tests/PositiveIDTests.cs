@@ -35,6 +35,13 @@ namespace Security.Tests
             PositiveIDClient later = Client("alice");
             Assert.Equal(client.DeviceID, later.DeviceID);
             Assert.True(later.Authenticate(), later.LastError);
+
+            int device = later.DeviceID;
+            Assert.True(later.RequestRegistrationKey());
+            later.RegistrationKey = standIn.LastKey("alice");
+            Assert.True(later.Register(), later.LastError);
+            Assert.NotEqual(device, later.DeviceID);
+            Assert.True(later.Authenticate(), later.LastError);
         }
 
         [Fact]
@@ -105,10 +112,12 @@ namespace Security.Tests
             Assert.False(store.DeleteEntry("three", "d"));
             store.AddEntry("one", "g", "kg", 7);
             store.AddEntry("three", "h", "kh", 8);
+            store.AddEntry("one", "a", "ka2", 9);
 
             store = new KeyStore(file);
             Assert.Equal(new[] { "one", "three", "two" }, store.GetAllUsers().Keys);
-            Assert.Equal(new[] { "a", "e", "g" }, store.GetAllUsers()["one"]);
+            Assert.Equal(new[] { "e", "g", "a" }, store.GetAllUsers()["one"]);
+            Assert.Equal("ka2", store.GetServerKey("one", "a"));
             Assert.Equal(new[] { "f" }, store.GetAllUsers()["two"]);
             Assert.Equal(8, store.GetDeviceID("three", "h"));
             File.Delete(file);

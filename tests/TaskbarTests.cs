@@ -33,6 +33,18 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>
+        /// Handles the window events for the given time.
+        /// </summary>
+        private static void Pump(int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds)
+            {
+                Application.DoEvents();
+            }
+        }
+
         private static Settings Stored()
         {
             Settings settings = new Settings();
@@ -101,6 +113,24 @@ namespace Security.Tests
                 }
             }
             Assert.Contains(line, standIn.Log.Substring(mark));
+        }
+
+        [Fact]
+        public void OpenStringWindowTakesNewSettingsAndStaysOpenWithCloseDelayOff()
+        {
+            string line = StandIn.BackupPort + " GET /pinsafe/image user=alice";
+            int mark = standIn.Log.Length;
+            SecurityString window = SecurityString.GetInstance(StandIn.For(StandIn.Port));
+            window.CloseDelay = 3;
+            window.ShowString();
+            Pump(1000);
+            Assert.Same(window, SecurityString.GetInstance(StandIn.For(StandIn.BackupPort)));
+            window.CloseDelay = 0;
+            window.ShowString();
+            Pump(3500);
+            Assert.Contains(line, standIn.Log.Substring(mark));
+            Assert.False(window.IsDisposed);
+            window.Close();
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace CydaLix.PINsafeImage
             System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
 
             System.Net.ServicePointManager.SecurityProtocol = this.settings.UseTLS ? 
-                    SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 : SecurityProtocolType.Ssl3;
+                    SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 : SecurityProtocolType.SystemDefault;
 
 		}
 
@@ -267,7 +267,7 @@ namespace CydaLix.PINsafeImage
                         imageUrl = srvSet.ImageUrl;
                         break;
                 }
-                req.OpenReadAsync(new Uri(imageUrl + "?username=" + username), serverIdx);
+                req.OpenReadAsync(new Uri(imageUrl + "?username=" + WebUtility.UrlEncode(username)), serverIdx);
             }
             catch (WebException e)
             {
@@ -298,6 +298,10 @@ namespace CydaLix.PINsafeImage
                 {
                     OnImageError(e);
                 }
+            }
+            catch (Exception e)
+            {
+                OnImageError(e);
             }
         }
 
@@ -381,9 +385,20 @@ namespace CydaLix.PINsafeImage
                 try
                 {
                     stream = result.Result;
-                    turingImage = Image.FromStream(stream);
+                    MemoryStream memory = new MemoryStream();
+                    stream.CopyTo(memory);
+                    Image previous = turingImage;
+                    turingImage = Image.FromStream(memory);
                     Refresh();
+                    if (previous != null)
+                    {
+                        previous.Dispose();
+                    }
                     refreshing = false;
+                }
+                catch (Exception e)
+                {
+                    OnImageError(e);
                 }
                 finally
                 {

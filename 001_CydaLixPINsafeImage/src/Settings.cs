@@ -193,7 +193,7 @@ namespace CydaLix.PINsafeTools
         public bool PermitSelfSigned { get; set; }
 
         /// <summary>
-        /// Use TLS rather than SSL 3.
+        /// Use TLS 1.0 to 1.2 rather than the protocols that the system chooses.
         /// </summary>
         public bool UseTLS { get; set; }
 

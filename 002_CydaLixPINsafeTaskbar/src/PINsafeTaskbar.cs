@@ -113,6 +113,7 @@ namespace CydaLix.PINsafeTaskbar
 					                global::CydaLix.PINsafeTaskbar.Properties.Resources.Error,
 					                MessageBoxButtons.OK, MessageBoxIcon.Error);
 					pidItem.Checked = false;
+					settings.PositiveIDEnabled = false;
 					pidItem.Visible = false;
 					mnuPositiveID.Visible = false;
 				}
@@ -300,9 +301,9 @@ namespace CydaLix.PINsafeTaskbar
 				String option = args[0];
 				char c = Char.ToLower(option[0]);
 				// Lets "-x" and "/x" select option x. A bare word uses its own first letter, so
-				// "export" acts like "-e" and "list" like "-l". A lone "/" falls through with c
-				// still '/', which reaches the default branch.
-				if (c == '-' || (c == '/' && option.Length > 1)) {
+				// "export" acts like "-e" and "list" like "-l". A lone "-" or "/" falls through
+				// with c unchanged, which reaches the default branch.
+				if ((c == '-' || c == '/') && option.Length > 1) {
 					c = Char.ToLower(option[1]);
 				}
 				
@@ -787,6 +788,7 @@ namespace CydaLix.PINsafeTaskbar
 					                global::CydaLix.PINsafeTaskbar.Properties.Resources.Error,
 					                MessageBoxButtons.OK, MessageBoxIcon.Error);
 					pidItem.Checked = false;
+					settings.PositiveIDEnabled = false;
 					pidItem.Visible = false;
 				}
 			}
@@ -931,6 +933,7 @@ namespace CydaLix.PINsafeTaskbar
 					                global::CydaLix.PINsafeTaskbar.Properties.Resources.Error,
 					                MessageBoxButtons.OK, MessageBoxIcon.Error);
 					pidItem.Checked = false;
+					settings.PositiveIDEnabled = false;
 					pidItem.Visible = false;
 					mnuPositiveID.Visible = false;
 				}

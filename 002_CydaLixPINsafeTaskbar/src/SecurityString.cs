@@ -43,6 +43,7 @@ namespace CydaLix.PINsafeTaskbar
 			else
 			{
 				instance.settings = settings;
+				instance.pinsafeImage.Settings = settings;
 			}
 		}
 
@@ -221,6 +222,7 @@ namespace CydaLix.PINsafeTaskbar
             // The controls follow the image panel by one pixel, so the image panel's Top must be
             // set before this line.
             pnlControls.Top = pnlImage.Bottom + 1;
+            ClientSize = new Size(ClientSize.Width, pnlControls.Bottom);
 			RefreshImage();
 		}
 
@@ -480,15 +482,15 @@ namespace CydaLix.PINsafeTaskbar
 				{
 					Text = "PINsafe Security String (" + Username + ")";
 				}
-				// Subscribed again on every refresh, so N refreshes leave N handlers attached;
-				// repeated reports of one event are filtered out in PinsafeImageImageError by the
-				// event ID.
+				// Removed before it is added, so one handler stays attached however often this runs.
+				pinsafeImage.ImageError -= this.PinsafeImageImageError;
 				pinsafeImage.ImageError += this.PinsafeImageImageError;
 				pinsafeImage.RefreshImage();
 				return true;
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				MessageBox.Show(e.Message, Resources.Error, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
 		}
@@ -496,8 +498,8 @@ namespace CydaLix.PINsafeTaskbar
 		private Guid lastEvent = Guid.Empty;
 		private void PinsafeImageImageError(object sender, PINsafeErrorEventArgs e)
 		{
-			// Guards against showing the same failure more than once, since each handler added by
-			// RefreshImage fires for one error. Guid.Empty means nothing has been reported yet.
+			// Guards against showing the same failure more than once. Guid.Empty means nothing has
+			// been reported yet.
 			if (lastEvent != Guid.Empty && e.SameEvent(lastEvent))
 			{
 				return;
@@ -612,8 +614,12 @@ namespace CydaLix.PINsafeTaskbar
 
 		private void SecurityStringFormClosed(object sender, FormClosedEventArgs e)
 		{
-			// Lets GetInstance build a new window after this one closes.
-			instance = null;
+			// Lets GetInstance build a new window after this one closes. A window built by
+			// ShowSecurityString leaves the open one in place.
+			if(instance == this)
+			{
+				instance = null;
+			}
 		}
 
 		private void MnuShowUserClick(object sender, EventArgs e)
@@ -687,6 +693,10 @@ namespace CydaLix.PINsafeTaskbar
 				if(programsRunning == null || programsRunning.Length == 0)
 				{
 					RunExternalProgram();
+				}
+				foreach(Process running in programsRunning)
+				{
+					running.Dispose();
 				}
 			}
 		}
@@ -767,6 +777,7 @@ namespace CydaLix.PINsafeTaskbar
 			// this window.
 			runtimeProcess.StartInfo.Arguments = settings.ProgramArguments.Replace("%USER%", settings.Username);
 			runtimeProcess.Start();
+			runtimeProcess.Dispose();
 		}
 		#region Private Instance Variables
 

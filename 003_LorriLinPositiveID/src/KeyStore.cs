@@ -347,8 +347,9 @@ namespace LorriLin.PositiveID
 
 		public void AddEntry(string server, string username, string key, int devId)
 		{
+            // A name already present is deleted first, so its new key and device replace the old.
+            DeleteEntry(server, username);
             ServerKeyStore serverStore = store.GetServer(server) ?? store.AddServer(server);
-            // For a name already present AddUser returns null, which SaveEntry then dereferences.
             UserEntry entry = serverStore.AddUser(username, key, devId);
             SaveEntry(serverStore, entry);
 		}

@@ -57,8 +57,6 @@ namespace CydaLix.PINsafeImage
         /// </summary>
         private ImageType imageType = ImageType.TURing;
 
-        private PINsafeErrorEventHandler ImageErrorEventHandler;
-
         /// <summary>
         /// Required designer variable.
         /// </summary>
@@ -178,39 +176,7 @@ namespace CydaLix.PINsafeImage
         /// <summary>
         /// event on error 
         /// </summary>
-        public event PINsafeErrorEventHandler ImageError
-        {
-            add
-            {
-                PINsafeErrorEventHandler handler = ImageErrorEventHandler;
-                PINsafeErrorEventHandler assumed;
-                do
-                {
-                    assumed = handler;
-                    PINsafeErrorEventHandler combined =
-                        (PINsafeErrorEventHandler)System.Delegate.Combine(
-                        assumed, value);
-                    handler =
-                        System.Threading.Interlocked.CompareExchange
-                        (ref ImageErrorEventHandler, combined, assumed);
-                } while (handler != assumed);
-            }
-            remove
-            {
-                PINsafeErrorEventHandler handler = ImageErrorEventHandler;
-                PINsafeErrorEventHandler assumed;
-                do
-                {
-                    assumed = handler;
-                    PINsafeErrorEventHandler removed =
-                        (PINsafeErrorEventHandler)System.Delegate.Remove(
-                        assumed, value);
-                    handler =
-                        System.Threading.Interlocked.CompareExchange
-                        (ref ImageErrorEventHandler, removed, assumed);
-                } while (handler != assumed);
-            }
-        }
+        public event PINsafeErrorEventHandler ImageError;
 
         /// <summary>
         /// Update display
@@ -241,8 +207,6 @@ namespace CydaLix.PINsafeImage
             bool allowRollover = String.IsNullOrEmpty(serverName);
             ServerSettings srvSet = allowRollover ? settings[serverIdx] : settings[serverName];
 
-            string username = Username != null ? Username : Settings.Username;
-
             try
             {
                 WebClient req = new WebClient();
@@ -267,7 +231,7 @@ namespace CydaLix.PINsafeImage
                         imageUrl = srvSet.ImageUrl;
                         break;
                 }
-                req.OpenReadAsync(new Uri(imageUrl + "?username=" + WebUtility.UrlEncode(username)), serverIdx);
+                req.OpenReadAsync(new Uri(imageUrl + "?username=" + WebUtility.UrlEncode(Username)), serverIdx);
             }
             catch (WebException e)
             {
@@ -281,11 +245,6 @@ namespace CydaLix.PINsafeImage
                         using (StreamReader res = new StreamReader(stream))
                         {
                             res.ReadToEnd();
-                        }
-
-                        foreach (string s in e.Response.Headers.Keys)
-                        {
-                            string header = s;
                         }
                     }
                 }
@@ -337,11 +296,6 @@ namespace CydaLix.PINsafeImage
                                 using (StreamReader res = new StreamReader(stream))
                                 {
                                     res.ReadToEnd();
-                                }
-
-                                foreach (string s in webException.Response.Headers.Keys)
-                                {
-                                    string header = s;
                                 }
                             }
                         }
@@ -417,9 +371,9 @@ namespace CydaLix.PINsafeImage
         {
             refreshing = false;
 
-            if (ImageErrorEventHandler != null)
+            if (ImageError != null)
             {
-                ImageErrorEventHandler(this, new PINsafeErrorEventArgs(error));
+                ImageError(this, new PINsafeErrorEventArgs(error));
             }
         }
 

@@ -14,7 +14,7 @@ using LorriLin.PositiveID;
 namespace CydaLix.PINsafeTaskbar
 {
 	/// <summary>
-	/// Displays the PositiveID taskbar
+	/// Displays the PINsafe taskbar
 	/// </summary>
 	public class PINsafeTaskbar : System.Windows.Forms.Form
 	{
@@ -26,7 +26,7 @@ namespace CydaLix.PINsafeTaskbar
 		/// <summary>
 		/// Main mutex.
 		/// </summary>
-		private static Mutex m; 
+		private static Mutex mutex;
 		/// <summary>
 		/// Single instance of taskbar.
 		/// </summary>
@@ -72,15 +72,15 @@ namespace CydaLix.PINsafeTaskbar
 		/// </summary>
 		private SettingsForm setForm = null;
 		private MenuItem pidItem;
-		private MenuItem exitSeparator;
+		private MenuItem helpSeparator;
 		private MenuItem mnuHelp;
-		private MenuItem menuItem2;
+		private MenuItem aboutSeparator;
 		private MenuItem mnuAbout;
-		private MenuItem menuItem3;
+		private MenuItem exitSeparator;
 		private MenuItem mnuGetIndex;
 		private MenuItem mnuGetMessage;
 		private MenuItem mnuPositiveID;
-		private MenuItem menuItem5;
+		private MenuItem settingsSeparator;
 
 		/// <summary>
 		/// Creates a new PINsafe Taskbar 
@@ -151,15 +151,15 @@ namespace CydaLix.PINsafeTaskbar
 			this.getImageItem = new System.Windows.Forms.MenuItem();
 			this.mnuGetIndex = new System.Windows.Forms.MenuItem();
 			this.mnuGetMessage = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
+			this.settingsSeparator = new System.Windows.Forms.MenuItem();
 			this.settingsItem = new System.Windows.Forms.MenuItem();
 			this.pidItem = new System.Windows.Forms.MenuItem();
 			this.mnuPositiveID = new System.Windows.Forms.MenuItem();
-			this.exitSeparator = new System.Windows.Forms.MenuItem();
+			this.helpSeparator = new System.Windows.Forms.MenuItem();
 			this.mnuHelp = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.aboutSeparator = new System.Windows.Forms.MenuItem();
 			this.mnuAbout = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.exitSeparator = new System.Windows.Forms.MenuItem();
 			this.exitItem = new System.Windows.Forms.MenuItem();
 			this.settingsTimer = new System.Windows.Forms.Timer(this.components);
 			this.SuspendLayout();
@@ -178,15 +178,15 @@ namespace CydaLix.PINsafeTaskbar
 									this.getImageItem,
 									this.mnuGetIndex,
 									this.mnuGetMessage,
-									this.menuItem5,
+									this.settingsSeparator,
 									this.settingsItem,
 									this.pidItem,
 									this.mnuPositiveID,
-									this.exitSeparator,
+									this.helpSeparator,
 									this.mnuHelp,
-									this.menuItem2,
+									this.aboutSeparator,
 									this.mnuAbout,
-									this.menuItem3,
+									this.exitSeparator,
 									this.exitItem});
 			// 
 			// getImageItem
@@ -208,10 +208,10 @@ namespace CydaLix.PINsafeTaskbar
 			this.mnuGetMessage.Text = "Request Security String";
 			this.mnuGetMessage.Click += new System.EventHandler(this.MnuGetMessageClick);
 			// 
-			// menuItem5
+			// settingsSeparator
 			// 
-			this.menuItem5.Index = 3;
-			this.menuItem5.Text = "-";
+			this.settingsSeparator.Index = 3;
+			this.settingsSeparator.Text = "-";
 			// 
 			// settingsItem
 			// 
@@ -232,10 +232,10 @@ namespace CydaLix.PINsafeTaskbar
 			this.mnuPositiveID.Text = "PositiveID Registrations...";
 			this.mnuPositiveID.Click += new System.EventHandler(this.MnuPositiveIdClick);
 			// 
-			// exitSeparator
+			// helpSeparator
 			// 
-			this.exitSeparator.Index = 7;
-			this.exitSeparator.Text = "-";
+			this.helpSeparator.Index = 7;
+			this.helpSeparator.Text = "-";
 			// 
 			// mnuHelp
 			// 
@@ -243,10 +243,10 @@ namespace CydaLix.PINsafeTaskbar
 			this.mnuHelp.Text = "Command line options...";
 			this.mnuHelp.Click += new System.EventHandler(this.MnuHelpClick);
 			// 
-			// menuItem2
+			// aboutSeparator
 			// 
-			this.menuItem2.Index = 9;
-			this.menuItem2.Text = "-";
+			this.aboutSeparator.Index = 9;
+			this.aboutSeparator.Text = "-";
 			// 
 			// mnuAbout
 			// 
@@ -254,10 +254,10 @@ namespace CydaLix.PINsafeTaskbar
 			this.mnuAbout.Text = "About PINsafeTaskbar...";
 			this.mnuAbout.Click += new System.EventHandler(this.MnuAboutClick);
 			// 
-			// menuItem3
+			// exitSeparator
 			// 
-			this.menuItem3.Index = 11;
-			this.menuItem3.Text = "-";
+			this.exitSeparator.Index = 11;
+			this.exitSeparator.Text = "-";
 			// 
 			// exitItem
 			// 
@@ -442,7 +442,7 @@ namespace CydaLix.PINsafeTaskbar
 				bool createdNew;
 				// The named mutex is system-wide. createdNew is false when another process already
 				// holds it, and that is how a second copy detects the first.
-				m = new Mutex(true, "PINsafeTaskbar", out createdNew);
+				mutex = new Mutex(true, "PINsafeTaskbar", out createdNew);
 				if (!createdNew){
 					MessageBox.Show(global::CydaLix.PINsafeTaskbar.Properties.Resources.Already_Running, global::CydaLix.PINsafeTaskbar.Properties.Resources.Error, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					return;
@@ -454,7 +454,7 @@ namespace CydaLix.PINsafeTaskbar
 			// Keeps the mutex reachable until Main returns, so it cannot be collected and released
 			// while the taskbar is running. A second instance would otherwise stop detecting the
 			// first.
-			GC.KeepAlive(m);
+			GC.KeepAlive(mutex);
 		}
 		
 		/// <summary>
@@ -793,25 +793,25 @@ namespace CydaLix.PINsafeTaskbar
 				}
 			}
 			if (security.RefreshImage()) {
-				RunType rt = settings.ProgramRunType;
-				String pn = settings.ProgramToRun;
+				RunType runType = settings.ProgramRunType;
+				String programName = settings.ProgramToRun;
 				// No configured program forces RunType.NONE, so the switch and the AFTERIMAGE
 				// check launch nothing.
-				if (String.IsNullOrEmpty(pn)) {
-					rt = RunType.NONE;
+				if (String.IsNullOrEmpty(programName)) {
+					runType = RunType.NONE;
 				}
-				switch (rt) {
+				switch (runType) {
 					case RunType.CRITERIA: {
 						// Reduces the program path to a process name. For example,
 						// "C:\Apps\client.exe" becomes "client". The program is launched only when
 						// no process of that name is running.
-						int idx = pn.LastIndexOf('\\');
-						String cn = (idx < 0) ? pn : pn.Substring(idx+1);
-						idx = cn.LastIndexOf('.');
+						int idx = programName.LastIndexOf('\\');
+						String processName = (idx < 0) ? programName : programName.Substring(idx+1);
+						idx = processName.LastIndexOf('.');
 						if (idx > 0) {
-							cn = cn.Substring(0, idx);
+							processName = processName.Substring(0, idx);
 						}
-						Process[] processes = System.Diagnostics.Process.GetProcessesByName(cn);
+						Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName);
 						if (processes == null || processes.Length == 0) {
 							RunExternalProgram();
 						}
@@ -825,7 +825,7 @@ namespace CydaLix.PINsafeTaskbar
 				// The image dialog opens only when the form is not already showing. AFTERIMAGE
 				// starts the program just before that modal dialog, and only in that case.
 				if (!security.Visible) {
-					if (rt == RunType.AFTERIMAGE) {
+					if (runType == RunType.AFTERIMAGE) {
 						RunExternalProgram();
 					}
 					security.ShowDialog();
@@ -881,15 +881,15 @@ namespace CydaLix.PINsafeTaskbar
 			MenuItem.MenuItemCollection collection = getImageItem.MenuItems;
 			if (settings.ServerCount == 1){
 				collection.Clear();
-				getImageItem.Tag = (Object) settings[0].Name;
+				getImageItem.Tag = settings[0].Name;
 			} else {
-				// coll is taken before the two fixed entries are added. On first build it is 0, so
+				// itemCount is taken before the two fixed entries are added. On first build it is 0, so
 				// nothing is renamed and every server entry is appended.
-				int coll = collection.Count;
-				int sett = settings.ServerCount;
-				if (coll == 0) {
-					collection.Add(new MenuItem("From any server", new EventHandler(this.GetImageItemClick)) { Tag = (Object) ""});
-					collection.Add(new MenuItem("Select server", new EventHandler(this.MnuSelectClick)) { Tag = (Object) ""});
+				int itemCount = collection.Count;
+				int serverCount = settings.ServerCount;
+				if (itemCount == 0) {
+					collection.Add(new MenuItem("From any server", new EventHandler(this.GetImageItemClick)) { Tag = ""});
+					collection.Add(new MenuItem("Select server", new EventHandler(this.MnuSelectClick)) { Tag = ""});
 				}
 				// Update the list with same amount of items as we have.
 				int sidx = 0;
@@ -897,9 +897,9 @@ namespace CydaLix.PINsafeTaskbar
 				// Existing entries are renamed in place, surplus entries are removed, and missing
 				// ones are appended. For example, 3 servers and an old menu of 2 + 5 entries leads
 				// to 3 renames and 2 removals.
-				while (sidx < sett && cidx < coll)	{
+				while (sidx < serverCount && cidx < itemCount)	{
 					collection[cidx].Text = "From " + settings[sidx].Name;
-					collection[cidx].Tag = (Object) settings[sidx].Name;
+					collection[cidx].Tag = settings[sidx].Name;
 					sidx++; cidx++;
 				}
 				// Remove any excess in the old menu.
@@ -907,8 +907,8 @@ namespace CydaLix.PINsafeTaskbar
 					collection.RemoveAt(cidx);
 				}
 				// Add in any extra list item.
-				while (sidx < sett) {
-					MenuItem newItem = new MenuItem("From " + settings[sidx].Name, new EventHandler(this.GetImageItemClick)) { Tag = (Object) settings[sidx].Name};
+				while (sidx < serverCount) {
+					MenuItem newItem = new MenuItem("From " + settings[sidx].Name, new EventHandler(this.GetImageItemClick)) { Tag = settings[sidx].Name};
 					collection.Add(newItem);
 					sidx++;
 				}

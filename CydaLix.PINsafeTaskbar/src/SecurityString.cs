@@ -476,11 +476,11 @@ namespace CydaLix.PINsafeTaskbar
 				if(showUser)
 				{
 					pinsafeImage.Username = txtUsername.Text;
-					Text = "PINsafe Security String";
+					Text = FORM_TITLE;
 				}
 				else if(settings.ShowBorder)
 				{
-					Text = "PINsafe Security String (" + Username + ")";
+					Text = FORM_TITLE + " (" + Username + ")";
 				}
 				// Removed before it is added, so one handler stays attached however often this runs.
 				pinsafeImage.ImageError -= this.PinsafeImageImageError;
@@ -758,10 +758,10 @@ namespace CydaLix.PINsafeTaskbar
             if (!PIDClient.Authenticate())
             {
                 string message = "Authentication of your computer with the PositiveID server failed.";
-                string exception = PIDClient.LastError;
-                if (!string.IsNullOrEmpty(exception))
+                string reason = PIDClient.LastError;
+                if (!string.IsNullOrEmpty(reason))
                 {
-                    message += " Please see the error below for more details.\n\nError: " + exception;
+                    message += " Please see the error below for more details.\n\nError: " + reason;
                 }
                 MessageBox.Show(this, message, Resources.PositiveID_Authentication_Failed, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
